@@ -1,4 +1,5 @@
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
 
 namespace Gallaro.UI.Themes;
@@ -15,13 +16,14 @@ namespace Gallaro.UI.Themes;
 public partial class GallaroTheme : Styles
 {
     /// <summary>
-    /// Loads the compiled XAML styles paired with this partial class; construction fails without
-    /// the matching markup resource.
+    /// Loads the compiled XAML paired with this partial class, then adds every style of Populate;
+    /// construction fails without the matching markup resource.
     /// </summary>
     public GallaroTheme()
     {
         // Populates this Styles collection in place, so instances are usable directly in
         // Application.Styles.
         AvaloniaXamlLoader.Load(this);
+        Populate(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null!), this);
     }
 }
