@@ -155,15 +155,15 @@ public partial class MainViewModel : ViewModelBase
                     StatusMessage = report.Stage switch
                     {
                         UpdateStage.Downloading => $"Baixando atualização ({report.Percentage:F0}%)...",
-                        UpdateStage.Installing => "Instalando arquivos...",
+                        UpdateStage.Extracting => "Instalando arquivos...",
                         UpdateStage.Completed => "Atualização instalada com sucesso!",
                         _ => StatusMessage
                     };
                     SubStatusMessage = report.Message;
                     ProgressPercentage = report.Percentage;
-                    // Installing reports no meaningful percentage, so the bar switches to
+                    // Extracting reports no meaningful percentage, so the bar switches to
                     // indeterminate for that stage only.
-                    IsIndeterminate = report.Stage == UpdateStage.Installing;
+                    IsIndeterminate = report.Stage == UpdateStage.Extracting;
 
                     if (report.Stage == UpdateStage.Downloading)
                     {
