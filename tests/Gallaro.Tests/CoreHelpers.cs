@@ -20,7 +20,10 @@ internal sealed class Files : HttpMessageHandler
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) }
             : new HttpResponseMessage(HttpStatusCode.NotFound));
 
-    /// <summary>Publishes the files and their manifest.json under the folder path, as the CDN does.</summary>
+    /// <summary>
+    /// Publishes the files and their manifest.json under the folder path, as the CDN does; served replaces the bytes
+    /// of some files without changing the manifest.
+    /// </summary>
     public void Publish(string folder, Dictionary<string, byte[]> files, string? appVersion = "1.0.0", bool withSha = true,
         Dictionary<string, byte[]>? served = null)
     {
@@ -31,7 +34,7 @@ internal sealed class Files : HttpMessageHandler
             files = files.ToDictionary(f => f.Key, f => new { size = f.Value.Length, sha256 = withSha ? Sha(f.Value) : "", gz = false }),
         };
         ByPath[folder + "/manifest.json"] = JsonSerializer.SerializeToUtf8Bytes(manifest);
-        foreach (var (name, bytes) in served ?? files) ByPath[folder + "/" + name] = bytes;
+        foreach (var (name, bytes) in files.Concat(served ?? [])) ByPath[folder + "/" + name] = bytes;
     }
 
     public static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();

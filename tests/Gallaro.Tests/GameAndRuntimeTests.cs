@@ -21,7 +21,7 @@ public class ClientUpdateTests : IDisposable
 
     private void Publish(byte[]? served = null) =>
         _cdn.Publish("/Releases/game", new() { ["GallaroOnline-Protected.jar"] = Jar, ["patch_info.json"] = PatchInfo },
-            "1.1.0", served: served is null ? null : new() { ["GallaroOnline-Protected.jar"] = served, ["patch_info.json"] = PatchInfo });
+            "1.1.0", served: served is null ? null : new() { ["GallaroOnline-Protected.jar"] = served });
 
     [Fact]
     public async Task DownloadsTheMissingJarWithItsPatchInfoThenIsUpToDate()

@@ -9,7 +9,7 @@ namespace Gallaro.Tests;
 public class ScrollFxTests
 {
     // A 600px viewport over 5000px of content: the scrollable range is 4400.
-    private static (ScrollViewer Viewer, TopBar Bar, Button Button, Panel Host) ShowPage()
+    private static (ScrollViewer Viewer, TopBar Bar, Button Button, Panel Host, Window Window) ShowPage()
     {
         var viewer = new ScrollViewer { Content = new Border { Height = 5000 } };
         var host = new Panel { Children = { viewer } };
@@ -17,8 +17,7 @@ public class ScrollFxTests
         var button = new Button();
         ScrollFx.SetTopBar(host, bar);
         ScrollFx.SetToTopButton(host, button);
-        UiPump.Show(host);
-        return (viewer, bar, button, host);
+        return (viewer, bar, button, host, UiPump.Show(host));
     }
 
     private static void ScrollTo(ScrollViewer viewer, double offset)
@@ -30,7 +29,7 @@ public class ScrollFxTests
     [AvaloniaFact]
     public void TheScrolledStateTurnsOnAbove24AndOffOnlyBelow8()
     {
-        var (viewer, bar, _, _) = ShowPage();
+        var (viewer, bar, _, _, _) = ShowPage();
 
         ScrollTo(viewer, 20);
         Assert.False(bar.IsScrolled);
@@ -46,7 +45,7 @@ public class ScrollFxTests
     [AvaloniaFact]
     public void ProgressIsTheOffsetOverTheScrollableRange()
     {
-        var (viewer, bar, _, _) = ShowPage();
+        var (viewer, bar, _, _, _) = ShowPage();
 
         ScrollTo(viewer, 1100);
 
@@ -65,7 +64,7 @@ public class ScrollFxTests
     [AvaloniaFact]
     public void TheButtonShowsPastTheThresholdAndItsClickScrollsBackToTheTop()
     {
-        var (viewer, _, button, _) = ShowPage();
+        var (viewer, _, button, _, _) = ShowPage();
 
         ScrollTo(viewer, 479);
         Assert.DoesNotContain("visible", button.Classes);
@@ -83,11 +82,10 @@ public class ScrollFxTests
     [AvaloniaFact]
     public void AHiddenViewerGivesWayToTheVisibleOne()
     {
-        var (first, bar, _, host) = ShowPage();
+        var (first, bar, _, host, window) = ShowPage();
         var second = new ScrollViewer { Content = new Border { Height = 5000 } };
         host.Children.Add(second);
         // The viewers are read when the host is attached.
-        var window = (Window)host.Parent!;
         window.Content = null;
         window.Content = host;
         UiPump.Frames(2);

@@ -8,9 +8,9 @@ namespace Gallaro.Tests;
 // Shows content in a headless window and drives its frames, as a real window's render loop would.
 internal static class UiPump
 {
-    public static Window Show(Control content, double height = 600)
+    public static Window Show(Control content)
     {
-        var window = new Window { Width = 400, Height = height, Content = content };
+        var window = new Window { Width = 400, Height = 600, Content = content };
         window.Show();
         Frames(2);
         return window;
