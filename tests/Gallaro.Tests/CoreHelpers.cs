@@ -13,12 +13,21 @@ internal sealed class Files : HttpMessageHandler
 {
     public Dictionary<string, byte[]> ByPath { get; } = [];
 
+    // How long each answer takes; Timeout.InfiniteTimeSpan stalls until the request is cancelled.
+    public TimeSpan Delay { get; init; }
+
     public byte[]? Find(string path) => ByPath.GetValueOrDefault(path);
 
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-        Task.FromResult(Find(request.RequestUri!.AbsolutePath) is { } body
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        await Task.Delay(Delay, ct);
+        return Find(request.RequestUri!.AbsolutePath) is { } body
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) }
-            : new HttpResponseMessage(HttpStatusCode.NotFound));
+            : new HttpResponseMessage(HttpStatusCode.NotFound);
+    }
+
+    public static HttpClient Stalled() =>
+        new(new Files { Delay = Timeout.InfiniteTimeSpan }) { Timeout = TimeSpan.FromMilliseconds(100) };
 
     /// <summary>
     /// Publishes the files and their manifest.json under the folder path, as the CDN does; served replaces the bytes

@@ -26,6 +26,12 @@ public class VersionRulesTests
         Assert.Equal(newer, VersionService.IsNewerVersion(latest, current));
     }
 
+    [Fact]
+    public void NoLauncherDirectoryReadsAsNoInstalledVersion()
+    {
+        Assert.Equal("0.0.0", VersionService.GetCurrentInstalledVersion(null, "Gallaro.Launcher"));
+    }
+
     [Theory]
     [InlineData("client-1.2.3", "client-", "1.2.3")]
     [InlineData("v2.0", "client-", "2.0")]

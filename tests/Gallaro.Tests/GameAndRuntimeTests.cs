@@ -50,6 +50,16 @@ public class ClientUpdateTests : IDisposable
         Assert.False(File.Exists(_service.PatchInfoPath));
     }
 
+    [Fact]
+    public async Task ADownloadTimeoutIsAFailedResult()
+    {
+        Publish();
+        var service = new ClientUpdateService(new UpdateConfig(), _dir.Path, new CdnReleaseService(new HttpClient(_cdn)), Files.Stalled());
+
+        Assert.False((await service.CheckAndApplyUpdateAsync()).Success);
+        Assert.False(File.Exists(service.JarPath));
+    }
+
     [Theory]
     [InlineData("""{ "version": "1.0", "hash": "a" }""", """{ "version": "1.1", "hash": "a" }""", false)]
     [InlineData("""{ "version": "1.0", "hash": "a" }""", """{ "version": "1.0", "hash": "b" }""", false)]
@@ -70,10 +80,10 @@ public class JavaRuntimeTests : IDisposable
 
     public void Dispose() => _dir.Dispose();
 
-    private JavaRuntimeService Runtime(string? checksum = null)
+    private JavaRuntimeService Runtime(string? checksum = null, string java = "jdk-21-jre/bin/java")
     {
         var cdn = new Files();
-        var package = Files.TarGz("jdk-21-jre/bin/java", "#!/bin/sh\n");
+        var package = Files.TarGz(java, "#!/bin/sh\n");
         cdn.ByPath["/v3/assets/latest/21/hotspot"] = JsonSerializer.SerializeToUtf8Bytes(new[]
         {
             new { release_name = "jdk-21", binary = new { package = new
@@ -83,10 +93,12 @@ public class JavaRuntimeTests : IDisposable
         return new JavaRuntimeService(_dir["runtime"], new HttpClient(cdn));
     }
 
-    [Fact]
-    public async Task InstallsTheRuntimeWithAnExecutableJava()
+    [Theory]
+    [InlineData("jdk-21-jre/bin/java")]
+    [InlineData("jdk-21-jre/Contents/Home/bin/java")]
+    public async Task InstallsTheRuntimeWithAnExecutableJava(string entry)
     {
-        var service = Runtime();
+        var service = Runtime(java: entry);
 
         Assert.True(await service.EnsureRuntimeInstalledAsync());
         var java = service.GetJavaExecutablePath();

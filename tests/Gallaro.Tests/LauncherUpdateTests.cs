@@ -108,6 +108,15 @@ public class CdnReleaseServiceTests
         Assert.Null(await ReadAsync(manifest));
     }
 
+    [Fact]
+    public async Task AClientTimeoutIsNoReleaseButTheCallersCancellationIsThrown()
+    {
+        using var service = new CdnReleaseService(Files.Stalled(), "https://cdn.test/r");
+
+        Assert.Null(await service.GetLatestReleaseAsync());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.GetLatestReleaseAsync(new CancellationToken(true)));
+    }
+
     [Theory]
     [InlineData(""" "appVersion": " 2.1.0 ", "version": 1700000000000 """, "2.1.0")]
     [InlineData(""" "version": 1700000000000 """, "2023.11.14.2213")]

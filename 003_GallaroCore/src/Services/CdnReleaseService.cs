@@ -49,7 +49,7 @@ public class CdnReleaseService : IDisposable
 
     /// <summary>
     /// Returns null on a non-success status, an empty or unreadable manifest, or any other failure;
-    /// only cancellation is rethrown to the caller.
+    /// only the caller's cancellation is rethrown.
     /// </summary>
     public async Task<ReleaseInfo?> GetLatestReleaseAsync(string baseUrl, CancellationToken ct = default)
     {
@@ -110,10 +110,11 @@ public class CdnReleaseService : IDisposable
         {
             return null;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Must stay ahead of the general catch below; otherwise a cancelled check would come
-            // back as null, looking like "no release".
+            // back as null, looking like "no release". A client timeout is no cancellation by the
+            // caller and falls through to null.
             throw; // Propagate cancellation
         }
         catch (Exception)

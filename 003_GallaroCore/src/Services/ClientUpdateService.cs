@@ -320,10 +320,10 @@ public class ClientUpdateService
                 }
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Rethrown before the general handler so that cancellation never turns into a Failed
-            // report.
+            // report; a client timeout is no cancellation and fails like any other error.
             throw;
         }
         catch (Exception ex)

@@ -287,7 +287,10 @@ public class JavaRuntimeService
             var subdirs = Directory.GetDirectories(tempExtractDir);
             // The archive is expected to wrap everything in a single top-level folder, which
             // becomes the runtime root; without subfolders the extraction root itself is used.
+            // On macOS that folder is a bundle, with the runtime below Contents/Home.
             var sourceRuntimeDir = subdirs.Length > 0 ? subdirs[0] : tempExtractDir;
+            var bundleHome = Path.Combine(sourceRuntimeDir, "Contents", "Home");
+            if (Directory.Exists(bundleHome)) sourceRuntimeDir = bundleHome;
 
             // Limpar runtime antiga
             if (Directory.Exists(_runtimeDirectory))

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Gallaro.Core.Models;
 
 namespace Gallaro.Core.Services;
@@ -142,7 +143,8 @@ public static class PlatformService
         var currentRid = PlatformRid.ToLowerInvariant();
 
         // Prioridade 1: Match Exato do RID no nome do asset
-        var match = assetList.Find(a => a.Name.Contains(currentRid, StringComparison.OrdinalIgnoreCase));
+        // The RID must not run on into a letter or digit, so "linux-arm" does not match "linux-arm64".
+        var match = assetList.Find(a => Regex.IsMatch(a.Name, Regex.Escape(currentRid) + "(?![a-z0-9])", RegexOptions.IgnoreCase));
         if (match is not null)
         {
             return match;

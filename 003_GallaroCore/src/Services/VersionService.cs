@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -78,7 +79,7 @@ public static class VersionService
         }
 
         // Caso não seja possível converter, comparamos como string para evitar downgrades.
-        return !string.Equals(latest, current, StringComparison.OrdinalIgnoreCase);
+        return string.Compare(latest, current, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase | CompareOptions.NumericOrdering) > 0;
     }
 
     /// <summary>
@@ -86,6 +87,10 @@ public static class VersionService
     /// </summary>
     public static string GetCurrentInstalledVersion(string? launcherDirectory, string executableBaseName)
     {
+        // Without a directory nothing can be read, the same as a directory holding no version.
+        if (launcherDirectory is null)
+            return "0.0.0";
+
         var jsonPath = Path.Combine(launcherDirectory, "version.json");
 
         // 1. Verificar por cache leve no version.json
