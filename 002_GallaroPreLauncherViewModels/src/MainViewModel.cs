@@ -120,8 +120,8 @@ public partial class MainViewModel : ViewModelBase
             {
                 if (_updateManager.IsLauncherInstalled)
                 {
-                    StatusMessage = "Ambiente Dev: Launcher local detectado";
-                    SubStatusMessage = "Executando binários da compilação do projeto...";
+                    StatusMessage = IsDevMode ? "Ambiente Dev: Launcher local detectado" : "Aviso na verificação";
+                    SubStatusMessage = IsDevMode ? "Executando binários da compilação do projeto..." : "Iniciando a versão instalada localmente...";
                     IsIndeterminate = false;
                     ProgressPercentage = 100;
                     await Task.Delay(600, ct);
