@@ -6,6 +6,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
@@ -30,7 +31,7 @@ public partial class GallaroTheme : Styles
         // The merged dictionary supplies the Rv* brush and font keys that every Dynamic setter
         // below looks up. It is attached before any style is added, so those lookups find their
         // keys from the start.
-        resources.MergedDictionaries.Add((IResourceProvider)CompiledAvaloniaXaml.c.o(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
+        resources.MergedDictionaries.Add((IResourceProvider)AvaloniaXamlLoader.Load(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider), new Uri("avares://Gallaro.UI/Themes/GallaroResources.axaml")));
         theme.Resources = resources;
 
         // The Fluent theme is added before every custom style. Among styles of equal weight the
