@@ -196,7 +196,7 @@ public class ClientUpdateService
 
             // The staging file may fall back to the system temp folder; the later File.Move then
             // may cross volumes, turning into a copy.
-            string tempJarPath = Core.Services.AppPaths.NewStagingFile("gallaro-client", ".tmp");
+            string tempJarPath = AppPaths.NewStagingFile("gallaro-client", ".tmp");
 
             try
             {
@@ -296,7 +296,7 @@ public class ClientUpdateService
                     await File.WriteAllTextAsync(PatchInfoPath, remotePatchContent, ct);
                 }
 
-                Core.Services.PlatformService.EnsureExecutablePermissions(JarPath);
+                PlatformService.EnsureExecutablePermissions(JarPath);
 
                 result.Success = true;
                 result.IsUpdated = true;

@@ -60,9 +60,7 @@ public class UpdateManager
             var execName = PlatformService.GetExecutableFileName(_config.ExecutableBaseName);
             var path = Path.Combine(LauncherDirectory, execName);
 
-            // Verifica se o arquivo existe localmente.
             // Caso não exista, retorna o caminho configurado, pois o updater fará o download e o criará.
-            bool exists = File.Exists(path);
             return path;
         }
     }
