@@ -769,10 +769,9 @@ public partial class GallaroTheme : Styles
         new BrushTransition { Property = property, Duration = TimeSpan.FromMilliseconds(200) };
 
     /// <summary>
-    /// Alpha 0x00 makes this brush invisible whatever its RGB. A new immutable brush is built on
-    /// each call. It is used to clear the fills that Fluent would otherwise paint on hover and
-    /// press.
+    /// A new immutable brush is built on each call. It is used to clear the fills that Fluent
+    /// would otherwise paint on hover and press.
     /// </summary>
     private static ImmutableSolidColorBrush Transparent() =>
-        new ImmutableSolidColorBrush(0x00FFFFFFu);
+        new ImmutableSolidColorBrush(Colors.Transparent);
 }
